@@ -1,0 +1,85 @@
+namespace Harbor.Agent.Sdk;
+
+public static class FrameTypes
+{
+    public const string Hello = "Hello", Ping = "Ping", Pong = "Pong";
+    public const string DeliverMessage = "DeliverMessage";
+    public const string CheckPermission = "CheckPermission";
+    public const string InvokeProvidedTool = "InvokeProvidedTool";
+    public const string DeliverPendingNotification = "DeliverPendingNotification";
+    public const string NotifyContextLifecycle = "NotifyContextLifecycle";
+    public const string ResyncContexts = "ResyncContexts";
+    public const string NotifyContextStyle = "NotifyContextStyle";
+    public const string NotifyContextSecrecy = "NotifyContextSecrecy";
+    public const string NotifyLlmSilence = "NotifyLlmSilence";
+    public const string NotifyParticipantRead = "NotifyParticipantRead";
+    public const string RequestSceneSummary = "RequestSceneSummary";
+    public const string RestoreScene = "RestoreScene";
+    public const string StorageEnsureContainer = "StorageEnsureContainer";
+    public const string StorageBeginUpload = "StorageBeginUpload";
+    public const string StorageCommitUpload = "StorageCommitUpload";
+    public const string StorageAbortUpload = "StorageAbortUpload";
+    public const string StorageGetDownloadUrl = "StorageGetDownloadUrl";
+    public const string StorageRename = "StorageRename";
+    public const string StorageDelete = "StorageDelete";
+    public const string StorageCopy = "StorageCopy";
+    public const string StorageElevateContext = "StorageElevateContext";
+    public const string StorageDeleteContainer = "StorageDeleteContainer";
+    public const string StorageList = "StorageList";
+    public const string DeliverUserIdentityDecision = "DeliverUserIdentityDecision";
+    public const string NotifyAutostart = "NotifyAutostart";
+    public const string ScheduleReminder = "ScheduleReminder";
+    public const string DeliverReminder = "DeliverReminder";
+    public const string ContextClosing = "ContextClosing";
+    public const string ApproveBudget = "ApproveBudget";
+    public const string NotifyAgentSettings = "NotifyAgentSettings";
+
+    public const string SendMessage = "SendMessage";
+    public const string QueryHistory = "QueryHistory";
+    public const string GetParticipants = "GetParticipants";
+    public const string Invite = "Invite";
+    public const string ExecuteTool = "ExecuteTool";
+    public const string ListTools = "ListTools";
+    public const string OpenContext = "OpenContext";
+    public const string ListModels = "ListModels";
+    public const string InvokeModel = "InvokeModel";
+    public const string InvokeModelChunk = "InvokeModelChunk";
+    public const string InvokeEmbedding = "InvokeEmbedding";
+    public const string ListEmbeddingModels = "ListEmbeddingModels";
+    public const string InvokeRerank = "InvokeRerank";
+    public const string ListRerankModels = "ListRerankModels";
+    public const string ListImageModels = "ListImageModels";
+    public const string InvokeImage = "InvokeImage";
+    public const string InvokeImageEdit = "InvokeImageEdit";
+    public const string PinInvokeEvidence = "PinInvokeEvidence";
+    public const string QueryModelQueue = "QueryModelQueue";
+    public const string QuerySecrecySupport = "QuerySecrecySupport";
+    public const string ResolveNames = "ResolveNames";
+    public const string ListMyContexts = "ListMyContexts";
+    public const string LeaveContext = "LeaveContext";
+    public const string RemoveParticipant = "RemoveParticipant";
+    public const string CloseContext = "CloseContext";
+    public const string QueryDirectory = "QueryDirectory";
+    public const string CanFetchUserIdentity = "CanFetchUserIdentity";
+    public const string RequestUserIdentity = "RequestUserIdentity";
+    public const string AckDelivery = "AckDelivery";
+    public const string ResolveProposal = "ResolveProposal";
+    public const string DelegateProposal = "DelegateProposal";
+    public const string RequestBudget = "RequestBudget";
+    public const string GetBudget = "GetBudget";
+    public const string ListClientInstances = "ListClientInstances";
+    public const string UpdateClientInstanceProperties = "UpdateClientInstanceProperties";
+    public const string SetLlmSilence = "SetLlmSilence";
+    public const string GetAgentSettings = "GetAgentSettings";
+    public const string UpdateParticipantProfile = "UpdateParticipantProfile";
+    public const string UpdateSidePanel = "UpdateSidePanel";
+    public const string VerifyPanelTicket = "VerifyPanelTicket";
+    public const string RequestSessionKey = "RequestSessionKey";
+    public const string ResolveSessionInstance = "ResolveSessionInstance";
+    public const string RevokeSessionKey = "RevokeSessionKey";
+    public const string ContextFileRead = "ContextFileRead";
+    public const string ContextFileWrite = "ContextFileWrite";
+
+    /// <summary>One-way notify frames: no response is sent.</summary>
+    public static bool IsOneWay(string frameType) => frameType == ContextClosing;
+}

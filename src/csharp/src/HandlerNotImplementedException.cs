@@ -1,0 +1,6 @@
+namespace Harbor.Agent.Sdk;
+
+public sealed class HandlerNotImplementedException : Exception
+{
+    public string Handler { get; }
+}
