@@ -4,6 +4,17 @@ namespace Harbor.Agent.Sdk;
 
 public sealed class HarborAgentException : Exception
 {
+    public HarborAgentException(string code, bool? retryable = null, double? taskTimeoutSec = null, string? requestId = null,
+        IReadOnlyList<string>? availableModels = null, string? errorMessage = null, int? upstreamStatus = null,
+        JsonElement? upstreamError = null, JsonElement? moderationDetails = null, string? modelRef = null,
+        string? servedModelRef = null, string? refusedBy = null, string? upstreamCode = null) : base(code)
+    {
+        Code = code; Retryable = retryable; TaskTimeoutSec = taskTimeoutSec; RequestId = requestId;
+        AvailableModels = availableModels; ErrorMessage = errorMessage; UpstreamStatus = upstreamStatus;
+        UpstreamError = upstreamError; ModerationDetails = moderationDetails; ModelRef = modelRef;
+        ServedModelRef = servedModelRef; RefusedBy = refusedBy; UpstreamCode = upstreamCode;
+    }
+
     public string Code { get; }
     public string? RequestId { get; }
     public bool? Retryable { get; }
