@@ -1,0 +1,81 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using Harbor.StandIn;
+
+namespace Harbor.Agent.Sdk.Tests;
+
+/// <summary>A real <see cref="HarborAgent"/> on a free localhost port with the Harbor stand-in connected to it.</summary>
+internal sealed class AgentHarness : IAsyncDisposable
+{
+    private readonly CancellationTokenSource _stop = new();
+    private Task _run = Task.CompletedTask;
+
+    public HarborStandIn Harbor { get; private set; } = null!;
+    public IAgentHandler Handler { get; private set; } = null!;
+    public Uri Url { get; private set; } = null!;
+
+    public static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    /// <summary>Starts the agent with <paramref name="handler"/>; connects the stand-in unless <paramref name="connect"/> is false.</summary>
+    public static async Task<AgentHarness> StartAsync(IAgentHandler? handler = null, Manifest? manifest = null,
+        string token = "", bool connect = true)
+    {
+        var h = new AgentHarness { Handler = handler ?? new WorkAgent() };
+        var port = FreePort();
+        h._run = new HarborAgent(new HarborAgentOptions
+        {
+            Manifest = manifest ?? new Manifest { Id = "test", DisplayName = "Test" },
+            Handler = h.Handler, Host = "localhost", Port = port, Token = token,
+        }).RunAsync(h._stop.Token);
+        h.Url = new Uri($"ws://localhost:{port}/agent");
+        if (connect) h.Harbor = await HarborStandIn.ConnectAsync(h.Url, token);
+        return h;
+    }
+
+    /// <summary>A DeliverMessage payload as Harbor sends it.</summary>
+    public static Dictionary<string, object?> Message(string text, string contextId = "ctx-1", long changeSeq = 1,
+        object? referenceInfo = null) => new()
+    {
+        ["messageRef"] = "msg-" + changeSeq, ["contextId"] = contextId, ["contextLlmEnabled"] = true,
+        ["routingMode"] = "direct", ["originatingPrincipal"] = new { kind = "user", id = "u-1" },
+        ["text"] = text, ["changeSeq"] = changeSeq, ["referenceInfo"] = referenceInfo,
+    };
+
+    /// <summary>Runs <paramref name="work"/> inside the agent while it handles a delivered message
+    /// (the handler is a <see cref="WorkAgent"/>); the stand-in answers the calls it makes.</summary>
+    public Task<T> InAgent<T>(Func<AgentClient, Task<T>> work)
+    {
+        var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        ((WorkAgent)Handler).Work.Enqueue(async client =>
+        {
+            try { done.SetResult(await work(client)); }
+            catch (Exception e) { done.SetException(e); }
+        });
+        _ = Harbor.SendAsync(FrameTypes.DeliverMessage, Message("work"));
+        return done.Task;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (Harbor is not null) await Harbor.DisposeAsync();
+        _stop.Cancel();
+        await _run;
+    }
+}
+
+/// <summary>A router whose delivered messages run the work queued by <see cref="AgentHarness.InAgent{T}"/>.</summary>
+internal class WorkAgent : ToolpackRouter
+{
+    public readonly ConcurrentQueue<Func<AgentClient, Task>> Work = new();
+
+    public override Task OnDeliverMessageAsync(AgentConnection conn, DeliverMessage m, CancellationToken ct) =>
+        Work.TryDequeue(out var work) ? work(new AgentClient(conn)) : Task.CompletedTask;
+}
