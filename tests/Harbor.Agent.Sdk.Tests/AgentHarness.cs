@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using Harbor.StandIn;
 
 namespace Harbor.Agent.Sdk.Tests;
@@ -15,21 +13,12 @@ internal sealed class AgentHarness : IAsyncDisposable
     public IAgentHandler Handler { get; private set; } = null!;
     public Uri Url { get; private set; } = null!;
 
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     /// <summary>Starts the agent with <paramref name="handler"/>; connects the stand-in unless <paramref name="connect"/> is false.</summary>
     public static async Task<AgentHarness> StartAsync(IAgentHandler? handler = null, Manifest? manifest = null,
         string token = "", bool connect = true)
     {
         var h = new AgentHarness { Handler = handler ?? new WorkAgent() };
-        var port = FreePort();
+        var port = HarborStandIn.FreePort();
         h._run = new HarborAgent(new HarborAgentOptions
         {
             Manifest = manifest ?? new Manifest { Id = "test", DisplayName = "Test" },
