@@ -30,6 +30,21 @@ public class SessionTests
     }
 
     [Fact]
+    public async Task SessionKey_IsStableAndResolvesUntilRevoked()
+    {
+        await using var h = await AgentHarness.StartAsync();
+        var c = await h.InAgent(Task.FromResult);
+        var issued = await c.RequestSessionKeyAsync("pg", "ctx-1", "s-1");
+        Assert.Equal(issued.Key, (await c.RequestSessionKeyAsync("pg", "ctx-1", "s-1", ttlSec: 60)).Key);
+        Assert.NotEqual(issued.Key, (await c.RequestSessionKeyAsync("pg", "ctx-1", "s-2")).Key);
+        Assert.Equal(issued.InstanceAddr, await c.ResolveSessionInstanceAsync(issued.Key!));
+        Assert.EndsWith("/pg", issued.InstanceAddr);
+        await c.RevokeSessionKeyAsync(issued.Key!);
+        Assert.Equal("not_found",
+            (await Assert.ThrowsAsync<HarborAgentException>(() => c.ResolveSessionInstanceAsync(issued.Key!))).Code);
+    }
+
+    [Fact]
     public async Task PgSession_CreatesInsertsAndSelects()
     {
         await using var h = await AgentHarness.StartAsync();
