@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Text.Json;
 using Harbor.StandIn;
 
 namespace Harbor.Agent.Sdk.Tests;
@@ -51,6 +52,12 @@ internal sealed class AgentHarness : IAsyncDisposable
         _ = Harbor.SendAsync(FrameTypes.DeliverMessage, Message("work"));
         return done.Task;
     }
+
+    /// <summary>Sets the stand-in's reply for <paramref name="verb"/> from JSON text.</summary>
+    public void Reply(string verb, string json) => Harbor.SetReply(verb, JsonDocument.Parse(json).RootElement.Clone());
+
+    /// <summary>The payload of the agent's next call of <paramref name="verb"/>, as JSON text.</summary>
+    public async Task<string> SentAsync(string verb) => (await Harbor.NextCallAsync(verb)).Payload!.Value.GetRawText();
 
     public async ValueTask DisposeAsync()
     {
