@@ -461,7 +461,7 @@ public sealed class AgentConnection
                         // 'cannot' 时附带 error / reason。
                         var res = await _handler.OnDryRunAsync(this, evt, ct);
                         object dryResponse = res.Verdict == "cannot"
-                            ? new { ok = true, verdict = res.Verdict, error = res.Error, reason = res.Reason }
+                            ? new { ok = false, verdict = res.Verdict, error = res.Error, reason = res.Reason }
                             : new { ok = true, verdict = res.Verdict };
                         response = dryResponse;
                         break;

@@ -94,7 +94,7 @@ public class HarborFramesTests
 
     [Theory]
     [InlineData("can", null, null, """{"ok":true,"verdict":"can"}""")]
-    [InlineData("cannot", "no_tool", "needs a scanner", """{"ok":true,"verdict":"cannot","error":"no_tool","reason":"needs a scanner"}""")]
+    [InlineData("cannot", "no_tool", "needs a scanner", """{"ok":false,"verdict":"cannot","error":"no_tool","reason":"needs a scanner"}""")]
     [InlineData(null, null, null, """{"ok":true,"verdict":"unsupported"}""")]
     public async Task DryRun_AnswersTheVerdictWithoutDelivering(string? verdict, string? error, string? reason, string expected)
     {
