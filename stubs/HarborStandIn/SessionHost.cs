@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Text.Json;
 using Harbor.Agent.Sdk;
+using static Harbor.StandIn.HarborStandIn;
 
 namespace Harbor.StandIn;
 
@@ -169,10 +170,6 @@ public sealed class SessionHost : IDisposable
         }
         return (process.ExitCode, await stdout, await stderr);
     }
-
-    private static string Str(JsonElement e, string name) =>
-        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
-            ? v.GetString()! : "";
 
     private static int? Int(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.GetInt32() > 0 ? v.GetInt32() : null;
