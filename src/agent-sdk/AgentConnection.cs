@@ -627,8 +627,12 @@ public sealed class AgentConnection
                     break;
 
                 case FrameTypes.ApproveBudget:
-                    var approval = await _handler.OnApproveBudgetAsync(this,
-                        JsonSerializer.Deserialize<ApproveBudgetRequest>(payload, Wire.Json)!, ct);
+                    var budgetRequest = JsonSerializer.Deserialize<ApproveBudgetRequest>(payload, Wire.Json)!;
+                    BudgetApproval? approval = null;
+                    try { approval = await _handler.OnApproveBudgetAsync(this, budgetRequest, ct); }
+                    catch (Exception ex) when (ex is not OperationCanceledException) { _log($"dispatch {frame.Type} failed: {ex.Message}"); }
+                    // null 或抛异常 = 拒绝(见 BudgetApproval 的说明)
+                    approval ??= BudgetApproval.Decline("budget request declined");
                     response = new { approved = approval.Approved, reason = approval.Reason };
                     break;
 

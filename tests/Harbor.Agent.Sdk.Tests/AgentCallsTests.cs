@@ -209,6 +209,8 @@ public class AgentCallsTests
         Assert.Equal(("Ann Lee", true, "Ann Lee"), (names[0].DisplayName, names[0].Found, name));
         Assert.Equal(("Ann", 2, "chat"), (dir.Users[0].DisplayName, dir.Departments[0].ChildDeptCount, dir.Agents[0].Capabilities[0]));
         Assert.Equal("""{"contextId":"c","refs":[{"kind":"user","id":"u1"}],"includeDetails":false}""", await h.SentAsync(FrameTypes.ResolveNames));
+        h.Reply(FrameTypes.ResolveNames, """{"results":[null]}""");
+        Assert.Equal("", await h.InAgent(c => c.ResolveNameAsync("c", "user", "u9")));
     }
 
     [Fact]

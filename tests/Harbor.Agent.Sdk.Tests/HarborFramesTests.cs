@@ -17,6 +17,7 @@ public class HarborFramesTests
         public DryRunResult DryRun = new(DryRunVerdicts.Can);
         public ResolveResult Resolve = ResolveResult.Unsupported;
         public string Summary = "the gist";
+        public BudgetApproval? Budget = BudgetApproval.Approve("fits");
 
         private Task Record(object o)
         {
@@ -47,7 +48,7 @@ public class HarborFramesTests
         public override Task OnContextClosingAsync(AgentConnection conn, ContextClosing e, CancellationToken ct) => Record(e);
         public override Task<string> OnSceneSummaryRequestedAsync(AgentConnection conn, RequestSceneSummary r, CancellationToken ct) => Record(r, Summary);
         public override Task OnRestoreSceneAsync(AgentConnection conn, RestoreScene s, CancellationToken ct) => Record(s);
-        public override Task<BudgetApproval> OnApproveBudgetAsync(AgentConnection conn, ApproveBudgetRequest r, CancellationToken ct) => Record(r, BudgetApproval.Approve("fits"));
+        public override Task<BudgetApproval> OnApproveBudgetAsync(AgentConnection conn, ApproveBudgetRequest r, CancellationToken ct) => Record(r, Budget!);
         public override Task OnStorageEnsureContainerAsync(AgentConnection conn, StorageEnsureContainer req, CancellationToken ct) => Record(req);
         public override Task<StorageBeginUploadResult> OnStorageBeginUploadAsync(AgentConnection conn, StorageBeginUpload req, CancellationToken ct) => Record(req, new StorageBeginUploadResult("http://up", "tk", 1024));
         public override Task<StorageCommitUploadResult> OnStorageCommitUploadAsync(AgentConnection conn, StorageCommitUpload req, CancellationToken ct) => Record(req, new StorageCommitUploadResult("f1", 10));
@@ -239,8 +240,17 @@ public class HarborFramesTests
     }
 
     [Fact]
-    public async Task Budget_RequestAndState()
+    public async Task Budget_NullOrThrowingApproverDeclines_RequestAndState()
     {
+        const string ask = """{"childContextId":"c","parentContextId":"p","deltaTokens":500,"reason":"more","parentRemaining":null}""";
+        const string declined = """{"approved":false,"reason":"budget request declined"}""";
+        var agent = new FrameAgent { Budget = null };
+        await using (var approver = await AgentHarness.StartAsync(agent))
+        {
+            Assert.Equal(declined, await Answer(approver, FrameTypes.ApproveBudget, ask));
+            agent.Fail = new InvalidOperationException("ledger offline");
+            Assert.Equal(declined, await Answer(approver, FrameTypes.ApproveBudget, ask));
+        }
         await using var h = await AgentHarness.StartAsync();
         h.Harbor.SetReply(FrameTypes.RequestBudget, new { outcome = "approved", granted = 100, grantedTotal = 1100, remaining = 900, approverReason = "ok" });
         h.Harbor.SetReply(FrameTypes.GetBudget, new { total = 1100, used = 200, reserved = 0, remaining = 900, level = "ok",

@@ -17,6 +17,6 @@ public static class AgentClientExtensions
         this AgentClient c, string contextId, string kind, string id, CancellationToken ct = default)
     {
         var r = await c.ResolveNamesAsync(contextId, new[] { new NameRef(kind, id) }, ct: ct);
-        return r.Count > 0 ? r[0].DisplayName ?? "" : "";
+        return r.Count > 0 ? r[0]?.DisplayName ?? "" : "";
     }
 }
