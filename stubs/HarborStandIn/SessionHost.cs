@@ -1,6 +1,7 @@
-// Stand-in for Harbor's session keys and session instance: not Harbor itself. Python code runs in a fresh
-// python3 process per call; SQL for the `pg` component runs on SQLite (python3's sqlite3 module, one
-// database file per key) in place of the session's PostgreSQL; files live in the stand-in's files folder.
+// Stand-in for Harbor's session keys and session instance: not Harbor itself. Python code runs in one
+// python3 process per session key, which keeps its variables between calls; SQL for the `pg` component
+// runs on SQLite (python3's sqlite3 module, one database file per key) in place of the session's
+// PostgreSQL; files live in the stand-in's files folder.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
@@ -15,11 +16,19 @@ public sealed class SessionHost : IDisposable
 {
     private sealed record Issued(string Key, string Component, DateTimeOffset ExpiresAt);
 
+    /// <summary>The python3 process running <see cref="PythonKernel"/> for one key, and the calls it ran.</summary>
+    private sealed class Kernel
+    {
+        public readonly SemaphoreSlim Turn = new(1, 1);
+        public Process? Process;
+        public int ExecutionCount;
+    }
+
     private readonly HttpListener _listener = new();
     private readonly string _filesDir;
     private readonly ConcurrentDictionary<(string Component, string ContextId, string SessionId), Issued> _byIdentity = new();
     private readonly ConcurrentDictionary<string, Issued> _live = new();
-    private readonly ConcurrentDictionary<string, int> _executionCounts = new();
+    private readonly ConcurrentDictionary<string, Kernel> _kernels = new();
     private readonly int _port;
 
     public SessionHost(string filesDir, int port)
@@ -49,6 +58,7 @@ public sealed class SessionHost : IDisposable
                     : new { error = "not_found" };
             case FrameTypes.RevokeSessionKey:
                 _live.TryRemove(Str(p, "key"), out _);
+                if (_kernels.TryRemove(Str(p, "key"), out var kernel)) Stop(kernel);
                 return new { ok = true };
             default:
                 return null;
@@ -123,14 +133,39 @@ public sealed class SessionHost : IDisposable
     private async Task<(int, object)> RunPythonAsync(string key, JsonElement body)
     {
         var timeout = Int(body, "timeoutSec") ?? 30;
-        var resultFile = Path.GetTempFileName();
-        var clock = Stopwatch.StartNew();
-        var (code, stdout, stderr) = await RunAsync(PythonCell, [resultFile], Str(body, "code"), timeout);
-        var result = await File.ReadAllTextAsync(resultFile);
-        File.Delete(resultFile);
-        var error = code == 0 ? "" : stderr.TrimEnd().Split('\n')[^1];
-        return (200, new PyResult(stdout, stderr, result, _executionCounts.AddOrUpdate(key, 1, (_, n) => n + 1),
-            false, clock.ElapsedMilliseconds, error));
+        var kernel = _kernels.GetOrAdd(key, _ => new Kernel());
+        await kernel.Turn.WaitAsync();
+        try
+        {
+            var clock = Stopwatch.StartNew();
+            // A kernel stopped after it ran calls starts again with its variables wiped.
+            var restarted = kernel.Process is null && kernel.ExecutionCount > 0;
+            if (kernel.Process is null) (kernel.Process, kernel.ExecutionCount) = (Process.Start(Python(PythonKernel))!, 0);
+            var process = kernel.Process;
+            var count = ++kernel.ExecutionCount;
+            await process.StandardInput.WriteLineAsync(JsonSerializer.Serialize(Str(body, "code")));
+            await process.StandardInput.FlushAsync();
+            string? answer = null;
+            try { answer = await process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(timeout)); }
+            catch (TimeoutException) { }
+            if (answer is null)
+            {
+                var error = process.HasExited ? "KernelDied: python3 exited" : $"TimeoutError: killed after {timeout}s";
+                Stop(kernel);
+                return (200, new PyResult("", error, "", count, restarted, clock.ElapsedMilliseconds, error));
+            }
+            var a = JsonDocument.Parse(answer).RootElement;
+            return (200, new PyResult(Str(a, "stdout"), Str(a, "stderr"), Str(a, "result"), count, restarted,
+                clock.ElapsedMilliseconds, Str(a, "error")));
+        }
+        finally { kernel.Turn.Release(); }
+    }
+
+    private static void Stop(Kernel kernel)
+    {
+        kernel.Process?.Kill(entireProcessTree: true);
+        kernel.Process?.Dispose();
+        kernel.Process = null;
     }
 
     private async Task<(int, object)> RunSqlAsync(string key, JsonElement body)
@@ -147,14 +182,8 @@ public sealed class SessionHost : IDisposable
     /// <summary>Runs <paramref name="script"/> with python3 in the files folder, <paramref name="input"/> on stdin.</summary>
     private async Task<(int Code, string Stdout, string Stderr)> RunAsync(string script, string[] args, string input, int timeoutSec)
     {
-        var psi = new ProcessStartInfo("python3")
-        {
-            WorkingDirectory = _filesDir, RedirectStandardInput = true,
-            RedirectStandardOutput = true, RedirectStandardError = true,
-        };
-        psi.ArgumentList.Add("-c");
-        psi.ArgumentList.Add(script);
-        foreach (var a in args) psi.ArgumentList.Add(a);
+        var psi = Python(script, args);
+        psi.RedirectStandardError = true;
         using var process = Process.Start(psi)!;
         var stdout = process.StandardOutput.ReadToEndAsync();
         var stderr = process.StandardError.ReadToEndAsync();
@@ -171,22 +200,48 @@ public sealed class SessionHost : IDisposable
         return (process.ExitCode, await stdout, await stderr);
     }
 
+    /// <summary>python3 running <paramref name="script"/> in the files folder, stdin and stdout redirected.</summary>
+    private ProcessStartInfo Python(string script, params string[] args)
+    {
+        var psi = new ProcessStartInfo("python3")
+            { WorkingDirectory = _filesDir, RedirectStandardInput = true, RedirectStandardOutput = true };
+        psi.ArgumentList.Add("-c");
+        psi.ArgumentList.Add(script);
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        return psi;
+    }
+
     private static int? Int(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.GetInt32() > 0 ? v.GetInt32() : null;
 
-    public void Dispose() => _listener.Close();
+    public void Dispose()
+    {
+        foreach (var kernel in _kernels.Values) Stop(kernel);
+        _listener.Close();
+    }
 
-    /// <summary>Runs the code from stdin as a notebook cell: the repr of a last expression goes to argv[1].</summary>
-    private const string PythonCell = """
-        import ast, sys
-        tree = ast.parse(sys.stdin.read(), "<cell>")
-        last = tree.body.pop() if tree.body and isinstance(tree.body[-1], ast.Expr) else None
+    /// <summary>A kernel: runs each JSON-encoded code line from stdin as a notebook cell in one module scope,
+    /// answering one JSON line per call on the original stdout (the cell's own output is captured).</summary>
+    private const string PythonKernel = """
+        import ast, contextlib, io, json, os, sys, traceback
+        answers = os.fdopen(os.dup(1), "w")
+        os.dup2(2, 1)
         scope = {"__name__": "__main__"}
-        exec(compile(tree, "<cell>", "exec"), scope)
-        if last is not None:
-            value = eval(compile(ast.Expression(last.value), "<cell>", "eval"), scope)
-            if value is not None:
-                open(sys.argv[1], "w").write(repr(value))
+        for line in sys.stdin:
+            out, err, result, error = io.StringIO(), io.StringIO(), "", ""
+            with contextlib.redirect_stdout(out), contextlib.redirect_stderr(err):
+                try:
+                    tree = ast.parse(json.loads(line), "<cell>")
+                    last = tree.body.pop() if tree.body and isinstance(tree.body[-1], ast.Expr) else None
+                    exec(compile(tree, "<cell>", "exec"), scope)
+                    if last is not None:
+                        value = eval(compile(ast.Expression(last.value), "<cell>", "eval"), scope)
+                        result = "" if value is None else repr(value)
+                except BaseException as e:
+                    traceback.print_exc()
+                    error = traceback.format_exception_only(e)[-1].strip()
+            answers.write(json.dumps({"stdout": out.getvalue(), "stderr": err.getvalue(), "result": result, "error": error}) + "\n")
+            answers.flush()
         """;
 
     /// <summary>Runs one SQL statement from stdin on the SQLite file argv[1]; prints a PgResult as psql renders it.</summary>
@@ -206,8 +261,9 @@ public sealed class SessionHost : IDisposable
             rows = [[cell(v) for v in r] for r in raw]
             widths = [max([len(c)] + [len(r[i]) for r in rows]) for i, c in enumerate(cols)]
             num = [bool(raw) and all(isinstance(r[i], (int, float)) for r in raw if r[i] is not None) for i in range(len(cols))]
+            psql_center = lambda c, w: (" " * ((w - len(c)) // 2) + c).ljust(w)
             line = lambda cells: (" " + " | ".join(cells)).rstrip()
-            lines = [line(c.center(w) for c, w in zip(cols, widths)), "+".join("-" * (w + 2) for w in widths)]
+            lines = [line(psql_center(c, w) for c, w in zip(cols, widths)), "+".join("-" * (w + 2) for w in widths)]
             lines += [line(v.rjust(w) if n else v.ljust(w) for v, w, n in zip(r, widths, num)) for r in rows]
             lines.append("(1 row)" if len(rows) == 1 else f"({len(rows)} rows)")
             affected, text = len(rows), "\n".join(lines)
