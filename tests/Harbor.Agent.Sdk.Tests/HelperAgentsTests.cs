@@ -94,6 +94,25 @@ public class HelperAgentsTests
     }
 
     [Fact]
+    public async Task FileHandler_AFailedProcessIsNeitherLeftNorAcked_TheRedeliveryIsProcessed()
+    {
+        var calls = 0;
+        var agent = new FileHandlerAgent(new object[] { "text/plain" }, (_, _, _, _, _) =>
+            Interlocked.Increment(ref calls) == 1 ? throw new IOException("disk full") : Task.CompletedTask);
+        await using var h = await AgentHarness.StartAsync(agent);
+        h.Reply(FrameTypes.LeaveContext, Ok);
+        h.Reply(FrameTypes.AckDelivery, Ok);
+        var delivery = AgentHarness.Message("", "c", 5, new { fileRef = new { contextFileId = "f1", name = "a.txt" } });
+
+        Assert.Equal("""{"reason":"internal_error"}""", (await h.Harbor.SendAsync(FrameTypes.DeliverMessage, delivery)).GetRawText());
+        Assert.DoesNotContain(h.Harbor.Calls, f => f.Type is FrameTypes.LeaveContext or FrameTypes.AckDelivery);
+
+        Assert.Equal(Ok, (await h.Harbor.SendAsync(FrameTypes.DeliverMessage, delivery)).GetRawText());
+        Assert.Equal(2, calls);
+        Assert.Equal("""{"contextId":"c","changeSeq":5}""", await h.SentAsync(FrameTypes.AckDelivery));
+    }
+
+    [Fact]
     public async Task FileHandler_SummarizeTool()
     {
         var agent = new FileHandlerAgent(Array.Empty<object>(), (_, _, _, _, _) => Task.CompletedTask,

@@ -2,7 +2,7 @@ namespace Harbor.Agent.Sdk;
 
 /// <summary>
 /// <see cref="FileHandlerAgent"/>'s delivery de-duplication: a delivery is processed once per context and
-/// change sequence; a repeated or older one is only acked.
+/// change sequence (again only after a failed try); a repeated or older one is only acked.
 /// </summary>
 internal sealed class Dedup
 {
@@ -18,6 +18,13 @@ internal sealed class Dedup
             _highest[contextId] = changeSeq;
             return true;
         }
+    }
+
+    /// <summary>Lets a delivery whose processing failed be processed again when Harbor redelivers it.</summary>
+    public void Release(string contextId, long changeSeq)
+    {
+        lock (_highest)
+            if (_highest.TryGetValue(contextId, out var highest) && highest == changeSeq) _highest[contextId] = changeSeq - 1;
     }
 
     /// <summary>Acks the processed delivery to Harbor.</summary>

@@ -77,7 +77,11 @@ public class FileHandlerAgent : ToolpackRouter
             {
                 await _process(c, m.ContextId, fr, m.MessageRef, ct);
             }
-            catch { }
+            catch
+            {
+                _dedup.Release(m.ContextId, m.ChangeSeq);
+                throw;
+            }
 
             if (_autoLeave)
                 await c.LeaveContextAsync(m.ContextId, "file handled", ct);
