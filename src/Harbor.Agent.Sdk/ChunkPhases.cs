@@ -2,7 +2,7 @@ namespace Harbor.Agent.Sdk;
 
 /// <summary>
 /// Phase discriminators on <see
-/// cref="HarborContext.ReplyLlmCallStreamAsync"/> per-chunk events.
+/// cref="AgentClient.StreamInvokeModelAsync"/> per-chunk events.
 /// Three values, matching pi-ai SDK's <c>event.type</c> union and Harbor's
 /// chat.message.chunk wire shape. Know the current state — not
 /// wonder whether a silent gap is reasoning, tool pause, or stuck.

@@ -2,7 +2,7 @@ namespace Harbor.Agent.Sdk;
 
 /// <summary>
 /// The closed set of <c>decision</c> values in an
-/// <see cref="EventNames.IdentityResponse"/> frame. Agents must narrow on
+/// <see cref="FrameTypes.DeliverUserIdentityDecision"/> frame. Agents must narrow on
 /// <see cref="Granted"/>/<see cref="Denied"/> to treat the uid as
 /// signer-confirmed.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace Harbor.Agent.Sdk;
 
 /// <summary>
-/// Wire-standardized error codes for <see cref="StorageError.Code"/> across the fabric services.
+/// Wire-standardized error codes for <see cref="StorageException.Code"/> across the fabric services.
 ///
 /// <para>Wire format on reads (per the storage service wire protocol v2):
 /// <c>{"error": {"code": "&lt;code&gt;", "message": "...", "detail": {...}}}</c>.

@@ -1,6 +1,6 @@
 namespace Harbor.Agent.Sdk;
 
-/// <summary>Args to <see cref="IAgentWatchClient.OnCheckPermissionAsync"/> when the
+/// <summary>Args to <see cref="IAgentHandler.OnCheckPermissionAsync"/> when the
 /// hub asks this client's participant whether some identity holds a permission.</summary>
 public sealed record CheckPermissionRequest(
     string Perm,

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace Harbor.Agent.Sdk;
 
-/// <summary>Args to <see cref="IAgentWatchClient.OnToolInvokeAsync"/> when the
+/// <summary>Args to <see cref="IAgentHandler.OnInvokeProvidedToolAsync"/> when the
 /// hub invokes a tool this client provided via capabilities.tools.provided[].</summary>
 /// <remarks>
 /// Carries <see cref="CancellationToken"/> (linked into a bounded timeout) and
