@@ -313,7 +313,7 @@ public sealed class AgentConnection
             throw new ArgumentOutOfRangeException(nameof(payload), payload.Length,
                 $"payload exceeds MaxChunk={BinaryFrame.MaxChunk}; caller must chunk before calling SendBinaryAsync");
         var frame = BinaryFrame.Encode(
-            new BinaryFrameHeader(1, streamId, seq, flags),
+            new BinaryFrameHeader(BinaryFrame.CurrentVersion, streamId, seq, flags),
             payload.Span);
         await _sendLock.WaitAsync(ct);
         try
@@ -460,10 +460,9 @@ public sealed class AgentConnection
                         // 干跑预应答：只返回判决，绝不投递。
                         // 'cannot' 时附带 error / reason。
                         var res = await _handler.OnDryRunAsync(this, evt, ct);
-                        object dryResponse = res.Verdict == "cannot"
+                        response = res.Verdict == "cannot"
                             ? new { ok = false, verdict = res.Verdict, error = res.Error, reason = res.Reason }
                             : new { ok = true, verdict = res.Verdict };
-                        response = dryResponse;
                         break;
                     }
                     try

@@ -1,4 +1,4 @@
-using System.Text.Json.Serialization;
+using System.Text.Json;
 
 namespace Harbor.Agent.Sdk;
 
@@ -10,8 +10,8 @@ public sealed record DeliverMessage(
     Principal OriginatingPrincipal,
     string? Text,
     long ChangeSeq,
-    System.Text.Json.JsonElement? ReferenceInfo,
-    System.Text.Json.JsonElement? Contents,
+    JsonElement? ReferenceInfo,
+    JsonElement? Contents,
     string? HostConstraintForAgent = null,
     string? ProducedByModel = null,
     string? DispatchOrigin = null,

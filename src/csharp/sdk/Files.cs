@@ -27,7 +27,7 @@ public sealed class Files
 
     /// <summary>List files in the working store (optional glob pattern).</summary>
     public Task<JsonElement> ListAsync(string? pattern = null, CancellationToken ct = default) =>
-        _client.ExecuteToolAsync(_contextId, "context_file_list", pattern is null ? new { } : (object)new { pattern }, _actAs, ct);
+        _client.ExecuteToolAsync(_contextId, "context_file_list", pattern is null ? new { } : new { pattern }, _actAs, ct);
 
     /// <summary>
     /// Open a read stream over a file's bytes (binary frames under the hood).

@@ -71,11 +71,11 @@ public sealed class HarborAgent
         {
             ctx.Response.StatusCode = 426; ctx.Response.Close(); return;
         }
-        System.Net.WebSockets.HttpListenerWebSocketContext wsCtx;
+        HttpListenerWebSocketContext wsCtx;
         try { wsCtx = await ctx.AcceptWebSocketAsync(subProtocol: null); }
         catch (Exception e) { _log($"ws accept failed: {e.Message}"); ctx.Response.Abort(); return; }
 
-        var harborInstanceId = ctx.Request.Headers["X-Harbor-Instance-Id"] ?? "";
+        var harborInstanceId = ctx.Request.Headers[HarborProtocol.HarborInstanceHeader] ?? "";
         var conn = new AgentConnection(wsCtx.WebSocket, _o.Handler, _log, harborInstanceId);
         try
         {

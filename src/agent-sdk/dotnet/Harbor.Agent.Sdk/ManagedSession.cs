@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Harbor.Agent.Sdk;
 
@@ -138,7 +139,7 @@ public sealed class Manifest
     /// <summary>头像图片（MIME 类型 + base64 内容）。</summary>
     public AvatarImage? AvatarImage { get; set; }
     /// <summary>投递地址是否由 Agent 自行解析。</summary>
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public bool ResolvesOwnInstances { get; set; }
     /// <summary>是否接受参与方漫游"我参与的上下文"对话。</summary>
     public bool SupportsParticipantRoaming { get; set; }
@@ -149,7 +150,7 @@ public sealed class Manifest
     /// <summary>是否支持场景恢复。</summary>
     public bool SceneRestore { get; set; }
     /// <summary>是否支持存储。</summary>
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public bool SupportsStorage { get; set; }
     /// <summary>secret 模式。</summary>
     public string SecretMode { get; set; }
@@ -163,17 +164,17 @@ public sealed class Manifest
     public List<ProvidedTool> ProvidedTools { get; set; } = new();
     public List<ProvidedSkill> ProvidedSkills { get; set; } = new();
     /// <summary>设置页可见项目。</summary>
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public List<SettingEntry>? SettingsSchema { get; set; }
     /// <summary>声明 Agent 侧边栏。</summary>
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public SidePanel? SidePanel { get; set; }
     public bool IsMentionable { get; set; } = true;
 
     /// <summary>以图片字节原样设头像（image/* 编码）。</summary>
     public void SetAvatar(byte[] imageBytes, string mimeType)
     {
-        AvatarImage = new AvatarImage { MimeType = mimeType, Base64 = System.Convert.ToBase64String(imageBytes) };
+        AvatarImage = new AvatarImage { MimeType = mimeType, Base64 = Convert.ToBase64String(imageBytes) };
     }
 }
 
@@ -228,7 +229,7 @@ public static class SdkBuild
     private static string Resolve()
     {
         var asm = typeof(SdkBuild).Assembly;
-        var info = asm.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+        var info = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         if (!string.IsNullOrWhiteSpace(info))
         {
             var plus = info.IndexOf('+');
@@ -247,28 +248,28 @@ public sealed class SettingEntry
     public string Label { get; set; } = "";
     /// <summary>text|textarea|password|select|number|switch</summary>
     public string Kind { get; set; } = "";
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public bool Required { get; set; }
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? Hint { get; set; }
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public object? Default { get; set; }
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public SettingConstraints? Constraints { get; set; }
 }
 
 public sealed class SettingConstraints
 {
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public bool? Multimodal { get; set; }
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public bool? SupportsEditing { get; set; }
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public bool? SecretAllowed { get; set; }
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public List<string>? Options { get; set; }
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public long? Min { get; set; }
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public long? Max { get; set; }
 }

@@ -7,7 +7,7 @@ public sealed record StorageElevateContext(string ContextId, StorageOperator Ope
 public sealed record StorageFailedItem(string FileId, string Reason);
 public sealed record StorageElevateContextResult(IReadOnlyList<StorageFailedItem> Failed)
 {
-    public static StorageElevateContextResult AllSucceeded => new(System.Array.Empty<StorageFailedItem>());
+    public static StorageElevateContextResult AllSucceeded => new(Array.Empty<StorageFailedItem>());
 }
 
 public sealed record StorageDeleteContainer(string ContextId, StorageOperator Operator, string IdempotencyKey, int MaxFiles);
@@ -21,6 +21,6 @@ public sealed record StorageFileInfo(
     string     MimeType,
     bool       Secret,
     string     UploaderId,
-    System.DateTimeOffset? CreatedAt);
+    DateTimeOffset? CreatedAt);
 
 public sealed record StorageListResult(IReadOnlyList<StorageFileInfo> Files);
