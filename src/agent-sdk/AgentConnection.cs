@@ -31,7 +31,7 @@ public sealed class AgentConnection
     private readonly ConcurrentDictionary<string, Channel<JsonElement>> _streaming = new();
 
     /// <summary>
-    /// 入站二进制流注册表(#61)。接收回路把本表未登记 streamId 的二进制帧直接丢弃;
+    /// 入站二进制流注册表。接收回路把本表未登记 streamId 的二进制帧直接丢弃;
     /// 注册只在内存中、与本 WS 连接绑定——连接一断即全部收口。
     /// </summary>
     private readonly ConcurrentDictionary<Guid, InboundStream> _inboundBinary = new();
@@ -247,7 +247,7 @@ public sealed class AgentConnection
     }
 
     /// <summary>
-    /// 为 <paramref name="streamId"/> 登记一个入站二进制流(#61),返回供调用方流式读取的
+    /// 为 <paramref name="streamId"/> 登记一个入站二进制流,返回供调用方流式读取的
     /// <see cref="PipeReader"/>。应在发出关联的 RPC 帧之前登记;登记只在本连接的内存表中,
     /// 连接一断即收口。写端按 1 MiB / 512 KiB 的 pause/resume 阈值施加背压,
     /// 背压经接收回路传回 WS 读取。同一 streamId 重复登记抛 <see cref="InvalidOperationException"/>。
@@ -380,7 +380,7 @@ public sealed class AgentConnection
         {
             // 连接断开: 所有 pending 调用以 agent_unreachable 收口;
             // 流式通道关闭; 入站二进制流同样以 agent_unreachable 收口,
-            // 避免 ReadAsync 永悬(#61)
+            // 避免 ReadAsync 永悬
             foreach (var kv in _pending)
                 kv.Value.TrySetException(new HarborAgentException("agent_unreachable"));
             foreach (var kv in _streaming)
@@ -390,7 +390,7 @@ public sealed class AgentConnection
     }
 
     /// <summary>
-    /// 二进制帧按帧头路由(#61):已登记 streamId 的帧把 payload 写入该流的 <see cref="PipeWriter"/>
+    /// 二进制帧按帧头路由:已登记 streamId 的帧把 payload 写入该流的 <see cref="PipeWriter"/>
     /// (写入受背压配速);eof 帧写完后收口并摘表;abort 帧以 <c>read_stream_aborted</c> 收口并摘表。
     /// 不在册的 streamId(迟到或未知)只记日志并丢弃。
     /// </summary>
@@ -472,7 +472,7 @@ public sealed class AgentConnection
                     }
                     catch (TaskRejectedException tre)
                     {
-                        // 按类别拒绝(P6):kind 进响应帧;
+                        // 按类别拒绝:kind 进响应帧;
                         // 空串按旧形状发帧(不带 kind 字段)
                         response = string.IsNullOrEmpty(tre.Kind)
                             ? new { ok = false, reason = tre.Reason }
@@ -504,7 +504,7 @@ public sealed class AgentConnection
                     }
                     catch (HandlerNotImplementedException)
                     {
-                        // #20:未实现的待办投递不杀连接——响应 ok=false,Harbor 把待办退回保留;
+                        // 未实现的待办投递不杀连接——响应 ok=false,Harbor 把待办退回保留;
                         // 并在日志记一次未实现
                         _log("DeliverPendingNotification(#20) 未实现：待办已退回 Harbor 保留。你若是 context owner，必须重写 OnDeliverPendingNotificationAsync");
                         response = new { ok = false, reason = "handler_not_implemented" };
@@ -547,7 +547,7 @@ public sealed class AgentConnection
                     response = new { ok = true };
                     break;
 
-                // --- Scene 摘要与恢复(#45) ---
+                // --- Scene 摘要与恢复 ---
                 case FrameTypes.RequestSceneSummary:
                     try
                     {
@@ -559,7 +559,7 @@ public sealed class AgentConnection
                     }
                     catch (HandlerNotImplementedException)
                     {
-                        // 同 #20:未实现的摘要请求不杀连接——响应 scene_restore_unsupported,
+                        // 同 DeliverPendingNotification:未实现的摘要请求不杀连接——响应 scene_restore_unsupported,
                         // 并在日志记一次未实现
                         _log("RequestSceneSummary(#45) 未实现：已回 scene_restore_unsupported。若 manifest 声明了 SceneRestore=true，必须重写 OnSceneSummaryRequestedAsync");
                         response = new { ok = false, reason = "scene_restore_unsupported" };
@@ -591,7 +591,7 @@ public sealed class AgentConnection
                 case FrameTypes.StorageDelete:
                 case FrameTypes.StorageCopy:
                 case FrameTypes.StorageList:
-                    // 容器与文件存储帧(#69)统一交给 DispatchStorageAsync,
+                    // 容器与文件存储帧统一交给 DispatchStorageAsync,
                     // 由它把 handler 的异常收口成响应
                     response = await DispatchStorageAsync(_handler, this, frame.Type, payload, ct, _log);
                     break;
@@ -671,7 +671,7 @@ public sealed class AgentConnection
     }
 
     /// <summary>
-    /// 容器与文件存储十一类帧的分发(#69)。<see cref="StorageException"/> 以 <c>ok=false + error/doclibCode/
+    /// 容器与文件存储十一类帧的分发。<see cref="StorageException"/> 以 <c>ok=false + error/doclibCode/
     /// message/retryable/traceId</c> 响应;<see cref="HandlerNotImplementedException"/> 收口成
     /// <c>storage_unsupported</c>;其余异常一律 <c>internal</c>。
     /// </summary>
@@ -732,7 +732,7 @@ public sealed class AgentConnection
         }
         catch (HandlerNotImplementedException)
         {
-            // 同 #20/#45:不杀连接——响应 storage_unsupported,并在日志记一次未实现
+            // 同 DeliverPendingNotification / RequestSceneSummary:不杀连接——响应 storage_unsupported,并在日志记一次未实现
             log($"{type} 未实现：已回 storage_unsupported。声明了 Manifest.SupportsStorage=true 的 agent 必须重写全部十一个 OnStorage*Async");
             return new { ok = false, reason = "storage_unsupported" };
         }
@@ -834,7 +834,7 @@ public sealed class AgentConnection
     public static TimeSpan ImageCallTimeout { get; set; } = TimeSpan.FromSeconds(620);
 
     /// <summary>
-    /// 读二进制流的静默超时(#186):不是固定总时长,而是最大允许的静默间隔——每次活动
+    /// 读二进制流的静默超时:不是固定总时长,而是最大允许的静默间隔——每次活动
     /// (见 <see cref="StreamActivity"/>)都重置计时。默认 90s。
     /// </summary>
     public static TimeSpan ReadStreamIdleTimeout { get; set; } = TimeSpan.FromSeconds(90);

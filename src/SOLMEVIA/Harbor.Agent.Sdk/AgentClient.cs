@@ -156,7 +156,7 @@ public sealed class AgentClient
     private static async Task<JsonElement> ObserveErrorAsync(Task<JsonElement> raw)
         => ThrowIfError(await raw.ConfigureAwait(false));
 
-    // ---------- 会话循环(mobile-group-chat-plan.md §4.4)----------
+    // ---------- 会话循环 ----------
     public Task<SendResult> SendMessageAsync(
         string contextId, IEnumerable<object> contents,
         IEnumerable<Recipient>? recipients = null, string actAs = "self", CancellationToken ct = default,
@@ -167,9 +167,8 @@ public sealed class AgentClient
         bool? needMet = null,
         string? targetInstanceId = null)
     {
-        // `participantId` is the group's own identity for this poster
-        // (mobile-codex-group-chat-plan.md §3.6); null/empty keeps the payload
-        // byte-compatible with every pre-identity caller.
+        // `participantId` is the group's own identity for this poster;
+        // null/empty keeps the payload byte-compatible with every pre-identity caller.
         var payload = new Dictionary<string, object?>
         {
             ["contextId"] = contextId, ["contents"] = contents,
@@ -204,7 +203,7 @@ public sealed class AgentClient
             ["target"] = target,
             ["actAs"] = actAs,
         };
-        // Codex FANOUT-B1 repair 3: AddParticipant's optional instanceLabel
+        // AddParticipant's optional instanceLabel
         // is the caller-owned proof that an inherited agent participant is
         // the same external Codex channel, not an automatic liveness-only
         // rebind. Omit the key when null so a pre-fanout or non-Codex caller
@@ -217,7 +216,7 @@ public sealed class AgentClient
     public Task<MemberChangeResult> RemoveParticipantAsync(string contextId, NameRef target, string? reason = null, string actAs = "self", CancellationToken ct = default)
         => CallAsync<MemberChangeResult>("RemoveParticipant", new { contextId, target, reason, actAs }, ct);
 
-    // ---------- 工具执行(mobile-tool-transport-plan.md §3.3)----------
+    // ---------- 工具执行 ----------
     public async Task<JsonElement> ExecuteToolAsync(string contextId, string toolId, object args, string actAs = "self", CancellationToken ct = default,
         string? origin = null, string? targetInstanceId = null)
     {
@@ -227,7 +226,7 @@ public sealed class AgentClient
         };
         if (!string.IsNullOrEmpty(origin)) payload["origin"] = origin;
         // Omitted unless the caller already resolved one concrete Agent
-        // deployment (HAR-1208), so an ordinary single-deployment host
+        // deployment, so an ordinary single-deployment host
         // call keeps its exact pre-fanout byte shape.
         if (!string.IsNullOrEmpty(targetInstanceId)) payload["targetInstanceId"] = targetInstanceId;
         var el = await CallAsync("ExecuteTool", payload, ct);
@@ -251,7 +250,7 @@ public sealed class AgentClient
         return el.TryGetProperty("tools", out var t) ? t : default;
     }
 
-    // ---------- 上下文实时实例(mobile-agent-instance-realtime-plan.md §3.9)----------
+    // ---------- 上下文实时实例 ----------
     /// <summary>请求当前身份可见的上下文内实例行。</summary>
     /// <remarks>act_as 和 context id 为空由服务端拒绝；本方法不猜测或缓存 live row。</remarks>
     public async Task<IReadOnlyList<ClientInstanceInfo>> ListClientInstancesAsync(
@@ -274,10 +273,10 @@ public sealed class AgentClient
             patch,
         }, ct);
 
-    // ---------- 控制 verb(mobile-group-chat-plan.md §4.6)----------
+    // ---------- 控制 verb ----------
     /// <summary>
-    /// 以当前会话发起方身份创建子上下文(mobile-interactive-carrier-pairing-plan.md
-    /// §4.1)。<paramref name="asOwner"/>=true(默认)把该会话调用方写
+    /// 以当前会话发起方身份创建子上下文。
+    /// <paramref name="asOwner"/>=true(默认)把该会话调用方写
     /// 为子上下文 owner(OpenContext 的默认路径);传 false 时由系统以 relay
     /// 自身身份建房(relay_hosted_interactive_rooms)。Agent 不能选 owner。
     /// </summary>
@@ -301,8 +300,7 @@ public sealed class AgentClient
         return el.TryGetProperty("contextId", out var c) ? c.GetString() ?? "" : "";
     }
 
-    /// <summary>上下文预算与申请门(mobile-agent-budget-governance-plan.md
-    /// §4.5):请求的绝对预算若超出申请门则仅产生
+    /// <summary>上下文预算与申请门:请求的绝对预算若超出申请门则仅产生
     /// BudgetGrantRequested 不改变预算,自动批准时立即应用并返回。
     /// </summary>
     public Task<BudgetGrant> RequestBudgetAsync(string contextId, long deltaTokens, string? reason = null, CancellationToken ct = default)
@@ -340,13 +338,12 @@ public sealed class AgentClient
     public Task UpdateSidePanelAsync(string contextId, int? badge = null, string? title = null, bool refresh = false, CancellationToken ct = default)
         // Zero badge is an explicit clear, never an ordinary nil. BuildSideUnreadEvent
         // validates clear_badge against the legacy badge field, so sending badge=0
-        // would otherwise be rejected and stale AgentHost from living-iphone-check-plan.md §5.
+        // would otherwise be rejected.
         => CallAsync("UpdateSidePanel", BuildUpdateSidePanelPayload(contextId, badge, title, refresh), ct);
 
     /// <summary>Builds the strict host badge request. Keeps the public method
     /// one canonical call, while tests can inspect badge-clear requests as a
-    /// host-owned event rather than an Agent body patch
-    /// (living-iphone-check-plan.md §5.5).</summary>
+    /// host-owned event rather than an Agent body patch.</summary>
     internal static Dictionary<string, object?> BuildUpdateSidePanelPayload(
         string contextId, int? badge, string? title, bool refresh)
     {
@@ -364,7 +361,7 @@ public sealed class AgentClient
     public Task<PanelTicket> VerifyPanelTicketAsync(string ticket, CancellationToken ct = default)
         => CallAsync<PanelTicket>("VerifyPanelTicket", new { ticket }, ct);
 
-    // ---------- LLM 真实推理(mobile-agent-llm-plan.md §3.2)----------
+    // ---------- LLM 真实推理 ----------
     private sealed record ModelsResult(IReadOnlyList<ModelInfo> Models);
 
     /// <summary>ServiceLayer 当前授权的 LLM 模型清单(成员仅见自己被授权的)。</summary>
@@ -446,7 +443,7 @@ public sealed class AgentClient
         return new StreamedInvokeResult(sb.ToString(), rsn.Length == 0 ? null : rsn.ToString(), evidence, requestId);
     }
 
-    // ---------- 能力型 mesh 制品(mobile-context-engineering-composer-plan.md §10)----------
+    // ---------- 能力型 mesh 制品 ----------
 
     /// <summary>重排序补强(ADR-10):按本模型自己的 top_n 语义给每个 document 打一个
     /// 与其分数等长、顺序一致的 0.0 到 1.0 相关性分数。给 top_n 本身不在 InvokeParams
@@ -491,7 +488,7 @@ public sealed class AgentClient
     public Task<PinnedEvidence> PinInvokeEvidenceAsync(string requestId, string? note = null, CancellationToken ct = default)
     {
         var payload = new Dictionary<string, object?> { ["requestId"] = requestId };
-        // HAR-1212 Repair 1 (Codex review follow-up): containment pins over
+        // Containment pins over
         // already-recorded evidence may carry an audit note naming why (the
         // containment decision's own note). Omitted when absent, so existing
         // pin behavior stays byte-unchanged.
@@ -515,11 +512,11 @@ public sealed class AgentClient
             timeout: AgentConnection.ImageCallTimeout));
 
     /// <summary>Host-native secrecy-support verdicts for the automatic failback
-    /// gate (mobile-context-secrecy-classification-plan.md §3.11): only ids
+    /// gate: only ids
     /// verified end-to-end to passthrough their declared Secret markers. An
     /// unknown/undeclared id is absent from the answer (conservative default).
     /// Where ids are omitted the service answers with its name snapshot alone,
-    /// never blindly granting anything (bugs.md SEC-8).</summary>
+    /// never blindly granting anything.</summary>
     public async Task<SecrecySupportResult> QuerySecrecySupportAsync(IEnumerable<string>? toolIds = null,
         IEnumerable<string>? agentIds = null, CancellationToken ct = default)
         => await CallAsync<SecrecySupportResult>("QuerySecrecySupport",
@@ -618,14 +615,14 @@ public sealed class AgentClient
                     v.GetProperty("values").EnumerateArray().Select(x => x.GetSingle()).ToArray())
                 : null!).ToList();
 
-    // ---------- 名字簿 / 联系人(mobile-group-chat-plan.md §8.8 阶段2)----------
+    // ---------- 名字簿 / 联系人 ----------
     /// <summary>批量解析名+姓:返回顺序与 refs 一一对应。缺项(null)表示名字簿无此条,是正常结果;传输/校验错误抛异常。</summary>
     public async Task<IReadOnlyList<ResolvedName>> ResolveNamesAsync(string contextId, IEnumerable<NameRef> refs, bool includeDetails = false, CancellationToken ct = default)
         => (await CallAsync<ResolveResult>("ResolveNames", new { contextId, refs, includeDetails }, ct)).Results;
 
     private sealed record ResolveResult(IReadOnlyList<ResolvedName> Results);
 
-    // ---------- 身份目录 / 用户身份(mobile-identity-directory-plan.md)----------
+    // ---------- 身份目录 / 用户身份 ----------
     /// <summary>
     /// 分页浏览与搜索名字簿(user,必含 account)与单位树(department)。空查询即全库
     /// 浏览;domain 限定按构建请求中的域名搜索;includeDepartments 为 true 时 users
@@ -635,46 +632,43 @@ public sealed class AgentClient
     public Task<DirectoryResult> QueryDirectoryAsync(string kind, string? query = null, bool includeDepartments = false, string? parentDeptId = null, int limit = 50, CancellationToken ct = default)
         => CallAsync<DirectoryResult>("QueryDirectory", new { kind, query, includeDepartments, parentDeptId, limit }, ct);
 
-    // ---------- 新建上下文:收件人自动解析(mobile-new-context-plan.md §2.4)----------
+    // ---------- 新建上下文:收件人自动解析 ----------
     private sealed record ContextsResult(IReadOnlyList<ContextRow> Contexts);
 
-    /// <summary>本 agent 的 act_as 调用方的会话列表,最近活动优先(hostagent-client-api-plan.md
-    /// §3.13 ListMyContexts):不经会话上下文白名单。withUserId 非空时改为桥接对应到某个
+    /// <summary>本 agent 的 act_as 调用方的会话列表,最近活动优先:不经会话上下文白名单。
+    /// withUserId 非空时改为桥接对应到某个
     /// 真人用户的 AI(actor_id = withUserId)的 direct 会话。长列表分页见
     /// <see cref="ContextRow"/> 的说明。
     /// </summary>
     public async Task<IReadOnlyList<ContextRow>> ListMyContextsAsync(string? withUserId = null, CancellationToken ct = default)
         => (await CallAsync<ContextsResult>("ListMyContexts", new { withUserId }, ct)).Contexts;
 
-    /// <summary>离开自己已加入的会话(mobile-group-chat-plan.md §4.6;传输语义
-    /// hostagent-client-api-plan.md §3.12)。有人离开后会话仍继续(可写);最后
+    /// <summary>离开自己已加入的会话。有人离开后会话仍继续(可写);最后
     /// 一个人型成员离开(未写 llm_participants 的只读群除外,§A5)即隐式 close。未加入
     /// 返回 ServiceError.NOT_FOUND("not_a_participant",403)。Examples:
     /// docs/examples/mobile-protocol 的 LeaveContext 样例。
     /// </summary>
     public Task LeaveContextAsync(string contextId, string? reason = null, CancellationToken ct = default, string? participantId = null)
     {
-        // `participantId` scopes the leave to the caller's own channel row
-        // (mobile-codex-group-chat-plan.md §3.7.6); null/absent keeps the
-        // pre-identity caller-wide behavior byte-unchanged.
+        // `participantId` scopes the leave to the caller's own channel row;
+        // null/absent keeps the pre-identity caller-wide behavior byte-unchanged.
         var payload = new Dictionary<string, object?> { ["contextId"] = contextId, ["reason"] = reason };
         if (!string.IsNullOrEmpty(participantId)) payload["participantId"] = participantId;
         return CallAsync("LeaveContext", payload, ct);
     }
 
-    /// <summary>关闭会话(mobile-group-chat-plan.md §4.6;hostagent-client-api-plan.md
-    /// §3.12):清零低层写关口并把会话置为 closed,需要与上一轮同一个显式的本地
+    /// <summary>关闭会话:清零低层写关口并把会话置为 closed,需要与上一轮同一个显式的本地
     /// Agent 了解选择;self 可关闭自己记录于或归属于的会话,stranger/no user 确定拒绝,
     /// 未获转发能力返回 suspended。
     /// </summary>
     public Task CloseContextAsync(string contextId, string? reason = null, CancellationToken ct = default)
         => CallAsync("CloseContext", new { contextId, reason }, ct);
 
-    // ---------- 用户身份第一层(mobile-identity-directory-plan.md §1.4、§1.6)----------
+    // ---------- 用户身份第一层 ----------
 
     /// <summary>当前 agent 上下文能否发起用户身份卡片(face 无条件 true:它本就是人,只需
     /// 仍有可用的绑定人上下文;ServiceError.UNAVAILABLE("identity_not_bound") 表示
-    /// 本 agent 未绑定。hostagent-client-api-plan.md §3.13 CanFetchUserIdentity。
+    /// 本 agent 未绑定。
     /// </summary>
     public async Task<bool> CanFetchUserIdentityAsync(CancellationToken ct = default)
     {
@@ -687,7 +681,7 @@ public sealed class AgentClient
     /// IdentityConsentDecided 事件(经现有控制块推送)或过期为 rejected —— 绑定人
     /// 断开连接不产生 rejected 决定,只影响渲染。footprint 为空(本功能没有写状
     /// 态)。reason 为空/blank → ServiceError;约束同 InvokeModelAsync 的 session
-    /// 所有权。RequestUserIdentity 契约(hostagent-client-api-plan.md §3.14)。
+    /// 所有权。
     /// </summary>
     public async Task<IdentityConsentPending> RequestUserIdentityAsync(
         string contextId, string agentParticipantId, string userId, string reason, CancellationToken ct = default, string? requestId = null)
@@ -752,7 +746,7 @@ public sealed class AgentClient
         => CallAsync("AckDelivery", new { contextId, changeSeq }, ct);
 
     /// <summary>Convenience for callers that know their participantId
-    /// (Harbox): ensures the ack binds to the right tab head (Repair 1:
+    /// (Harbox): ensures the ack binds to the right tab head (a
     /// server-side last-seen CAS stops one tab from consuming another's
     /// delivery).</summary>
     public Task AckDeliveryAsync(string contextId, long changeSeq, string? participantId, CancellationToken ct = default)
@@ -791,10 +785,10 @@ public sealed class AgentClient
     public Task DelegateProposalAsync(string contextId, string proposalId, string participantId, CancellationToken ct = default)
         => CallAsync("DelegateProposal", new { contextId, proposalId, participantId }, ct);
 
-    // ---------- 3 模式打包(mobile-q-stack-launchd-resident-plan.md §5.3) ----------
+    // ---------- 3 模式打包 ----------
 
     /// <summary>
-    /// 申请/取回一把 session key(hostagent-client-api-plan.md §5.1 / §5.2):按
+    /// 申请/取回一把 session key:按
     /// (actAs, component, contextId, sessionId, ttlSec) 幂等。ttlSec==0 用
     /// AGENTHOST_SESSION_KEY_DEFAULT_TTL_SECS(秒,默认 1800);过期后本调用视为新会话
     /// 重签一把并改写 data/session-key-registry.json。component/contextId/
@@ -807,8 +801,7 @@ public sealed class AgentClient
         => CallAsync<KeyIssue>("RequestSessionKey",
             new { component, contextId, sessionId, ttlSec = ttlSec > 0 ? (int?)ttlSec : null, presetRef }, ct);
 
-    /// <summary>claude-agent-bridge v0.6e Part A1 (mobile-agent-router-mesh-plan.md
-    /// §19.17.4.1): resolves the adapter's current AgentInstance ServiceAddr for
+    /// <summary>Resolves the adapter's current AgentInstance ServiceAddr for
     /// an existing valid session key, without renewing it or changing its
     /// (context_id, session_id) identity. The "local:" resolved address is a
     /// managed-transport adapter route, not a browser-connect URL; browser/browser-family
@@ -817,7 +810,7 @@ public sealed class AgentClient
     public async Task<string> ResolveSessionInstanceAsync(string key, CancellationToken ct = default)
         => (await CallAsync<KeyIssue>("ResolveSessionInstance", new { key }, ct)).InstanceAddr ?? "";
 
-    /// <summary>依 hostagent-client-api-plan.md 的会话钥语义撤销该 key(仅 key 的创建者可撤销):移除映射并触发转发撤销清理(keyvaultConsumer
+    /// <summary>依会话钥语义撤销该 key(仅 key 的创建者可撤销):移除映射并触发转发撤销清理(keyvaultConsumer
     /// agent 侧钩子;nil/keyvault-dlopen 还原为 no-op)。控制块流关闭时 ServiceLayer
     /// 会自动撤销本身份名下映射(ServiceLayer/Harbor.ServiceLayer/Handlers.cs,
     /// _revokeOnDisconnect)。</summary>

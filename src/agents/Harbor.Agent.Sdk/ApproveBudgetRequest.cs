@@ -1,7 +1,7 @@
 namespace Harbor.Agent.Sdk;
 
 /// <summary>A child's proposed token spend against its parent's remaining budget
-/// (P3.18) — the API machine's approval anchor. **request_response — mandatory:** the
+/// — the API machine's approval anchor. **request_response — mandatory:** the
 /// caller awaits the reply and the TAKE may not land until it does. Allocation lives
 /// HERE, not in the prompt: a generation cannot grant itself budget if the allocator is
 /// a machine and not the parent actor.</summary>
@@ -12,7 +12,7 @@ public sealed record ApproveBudgetRequest(
     string Reason,
     long? ParentRemaining);
 
-/// <summary>The API machine's verdict on a budget request (P3.18).
+/// <summary>The API machine's verdict on a budget request.
 /// **request_response — mandatory**: the child's TAKE blocks until the reply
 /// lands. A handler that returns null — or throws — is treated by the
 /// dispatcher as a DECLINE with reason "budget request declined".</summary>

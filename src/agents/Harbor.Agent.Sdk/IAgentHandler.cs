@@ -46,12 +46,12 @@ public interface IAgentHandler
     /// project (resync trigger is any backend start, not just after a crash).</summary>
     Task OnResyncAsync(AgentConnection conn, ResyncContexts r, CancellationToken ct);
 
-    /// <summary>* The backend has assigned this context a render STYLE after placement
-    /// (P3.15). Stamp the style via apply_context_style; the backend asked once, so a
+    /// <summary>* The backend has assigned this context a render STYLE after placement.
+    /// Stamp the style via apply_context_style; the backend asked once, so a
     /// missed stroke is retired rather than re-requested.</summary>
     Task OnContextStyleAsync(AgentConnection conn, NotifyContextStyle style, CancellationToken ct);
 
-    /// <summary>* The secrecy standing for a context this agent hosts (P3.15).
+    /// <summary>* The secrecy standing for a context this agent hosts.
     /// Stamp via apply_context_secrecy, advisory on failure.</summary>
     Task OnContextSecrecyAsync(AgentConnection conn, NotifyContextSecrecy secrecy, CancellationToken ct);
 
@@ -63,7 +63,7 @@ public interface IAgentHandler
     /// project (at this agent's discretion).</summary>
     Task OnAutostartAsync(AgentConnection conn, NotifyAutostart signal, CancellationToken ct);
 
-    /// <summary>* The reminder anchor (P3.16) — the backend's liveness sweep found a
+    /// <summary>* The reminder anchor — the backend's liveness sweep found a
     /// REMINDER PENDING composition overdue, un-cancelled, for
     /// a participant this agent serves. Re-deliver the named pending composition via
     /// enqueue_message. Retries are the backend's sweep.</summary>
@@ -72,7 +72,7 @@ public interface IAgentHandler
     /// <summary>* Broadcast-only — context-closure cleanup. No reply supported; clean up project/cluster.</summary>
     Task OnContextClosingAsync(AgentConnection conn, ContextClosing e, CancellationToken ct);
 
-    /// <summary>* The token-budget hold's API machine (P3.18). **request_response — mandatory**:
+    /// <summary>* The token-budget hold's API machine. **request_response — mandatory**:
     /// the caller awaits the reply and the TAKE may not land until it does. Reply with
     /// <see cref="BudgetApproval"/>(Approved: true | false + reason); a null or
     /// thrown reply is a decline.</summary>
