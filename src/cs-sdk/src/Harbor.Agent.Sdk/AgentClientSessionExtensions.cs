@@ -57,8 +57,8 @@ public static class AgentClientSessionExtensions
         CancellationToken ct)
     {
         var sid = string.IsNullOrEmpty(sessionId) ? Guid.NewGuid().ToString("d") : sessionId;
-        var ek = await c.RequestSessionKeyAsync(component, contextId, sid, 0, preset, ct);
+        var issued = await c.RequestSessionKeyAsync(component, contextId, sid, 0, preset, ct);
         return new Session(c, http ?? SharedHttp, component, contextId, sid,
-            ek.Key ?? "", ek.InstanceAddr ?? "", ek.ExpiresAt);
+            issued.Key ?? "", issued.InstanceAddr ?? "", issued.ExpiresAt);
     }
 }
