@@ -26,7 +26,7 @@ public sealed record BudgetGrant(
 
     /// <summary>Convenience: "approved" outcome (use <see cref="Outcome"/> == "denied" to test for a refusal).</summary>
     public bool Approved => Outcome == "approved";
-};
+}
 
 /// <summary>The session's unified budget ledger (Harbor §4.3 wire shape). Thresholds are percentages.</summary>
 public sealed record BudgetState(
