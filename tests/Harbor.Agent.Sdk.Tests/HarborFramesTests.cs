@@ -123,11 +123,13 @@ public class HarborFramesTests
     {
         var router = new WorkAgent();
         InvokeProvidedToolRequest? seen = null;
+        router.Register(new ProvidedTool { ToolName = "reverse", DescriptionForLlm = "stale" }, _ => Task.FromResult<object?>("stale"));
         router.Register(new ProvidedTool { ToolName = "reverse" }, t =>
         {
             seen = t;
             return Task.FromResult<object?>(new { text = new string(t.Args.GetProperty("text").GetString()!.Reverse().ToArray()) });
         });
+        Assert.Null(Assert.Single(router.ManifestTools()).DescriptionForLlm);
         await using var h = await AgentHarness.StartAsync(router);
         var before = DateTimeOffset.UtcNow;
         Assert.Equal("""{"text":"cba"}""", await Answer(h, FrameTypes.InvokeProvidedTool,

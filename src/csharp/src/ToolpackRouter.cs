@@ -11,7 +11,11 @@ public class ToolpackRouter : AgentHandlerBase
     public void Register(ProvidedTool def, Func<InvokeProvidedToolRequest, Task<object?>> handler)
     {
         _tools[def.ToolName] = handler;
-        lock (_defs) _defs.Add(def);
+        lock (_defs)
+        {
+            var i = _defs.FindIndex(d => d.ToolName == def.ToolName);
+            if (i < 0) _defs.Add(def); else _defs[i] = def;
+        }
     }
 
     public IReadOnlyList<ProvidedTool> ManifestTools() { lock (_defs) return _defs.ToList(); }
