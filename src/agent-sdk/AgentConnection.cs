@@ -119,7 +119,15 @@ public sealed class AgentConnection
         var reqId = NewReqId();
         var tcs = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
         _pending[reqId] = tcs;
-        await SendFrameAsync(new Frame(type, reqId, JsonSerializer.SerializeToElement(payload, Wire.Json)), ct);
+        try
+        {
+            await SendFrameAsync(new Frame(type, reqId, JsonSerializer.SerializeToElement(payload, Wire.Json)), ct);
+        }
+        catch
+        {
+            _pending.TryRemove(reqId, out _);
+            throw;
+        }
         return AwaitPendingAsync(reqId, tcs, ct, timeout ?? CallTimeout);
     }
 
@@ -138,7 +146,15 @@ public sealed class AgentConnection
         var reqId = NewReqId();
         var tcs = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
         _pending[reqId] = tcs;
-        await SendFrameAsync(new Frame(type, reqId, JsonSerializer.SerializeToElement(payload, Wire.Json)), ct);
+        try
+        {
+            await SendFrameAsync(new Frame(type, reqId, JsonSerializer.SerializeToElement(payload, Wire.Json)), ct);
+        }
+        catch
+        {
+            _pending.TryRemove(reqId, out _);
+            throw;
+        }
         return AwaitPendingIdleAsync(reqId, tcs, activity, idle, ct);
     }
 

@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Reflection;
 using System.Text.Json;
 
 namespace Harbor.Agent.Sdk.Tests;
@@ -34,6 +36,16 @@ public class ContextFilesTests
             return await s.ReadAsync(new byte[16]);
         }));
         Assert.Equal("not_found", e.Code);
+
+        // A call whose send is cancelled leaves no slot waiting for a reply.
+        var pending = await h.InAgent(async c =>
+        {
+            var cancelled = new CancellationToken(true);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => c.Files("ctx-1").ListAsync(ct: cancelled));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => c.Files("ctx-1").OpenWriteStreamAsync("a.txt", ct: cancelled));
+            return (ICollection)typeof(AgentConnection).GetField("_pending", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(c.Connection)!;
+        });
+        Assert.Empty(pending);
     }
 
     [Fact]
